@@ -66,10 +66,10 @@ namespace Torritix.TrustedDevice.Agent.Plugin.TelemetryPlatinumConsumer
         private readonly object _syncDataObject = new object();
 
         /// <summary>
-        /// Maximum waiting time for Platinum provider is done and timed out when it equal MaximumProviderCheckTrial * ProvideTrialInterval
+        /// Maximum waiting time for Platinum provider is done and timed out when it equal MaximumProviderCheckTrial * ProviderCheckTrialInterval
         /// </summary>
         private readonly ushort MaximumProviderCheckTrial = 10;
-        private readonly ushort ProvideTrialInterval = 500;
+        private readonly ushort ProviderCheckTrialInterval = 500;
         #endregion
 
         #region Private Fields for Dependency Injection
@@ -98,7 +98,7 @@ namespace Torritix.TrustedDevice.Agent.Plugin.TelemetryPlatinumConsumer
         /// <summary>
         /// The Unique ID associated with the BIOS Event data item
         /// </summary>
-        Guid _biosEventsQueue = new Guid("{56EA5450-60C1-4C3C-B2AE-E19A371F7EFB}");
+        Guid _biosEventsGuid = new Guid("{56EA5450-60C1-4C3C-B2AE-E19A371F7EFB}");
 
         /// <summary>
         /// Data Aggregator plugin
@@ -160,13 +160,13 @@ namespace Torritix.TrustedDevice.Agent.Plugin.TelemetryPlatinumConsumer
         public TelemetryPlatinumConsumerPlugin(IAgent agent, ILogHelper log)
             : base(agent: agent, pluginGuid: new Guid(PluginId), log: log, logPrefix: PluginLogId, threadHelperFactory: null)
         {
-            string asssemblyFileVersion = FileVersionInfo.GetVersionInfo(Assembly.GetExecutingAssembly().Location).FileVersion;
+            string assemblyFileVersion = FileVersionInfo.GetVersionInfo(Assembly.GetExecutingAssembly().Location).FileVersion;
 
             PluginInfo = new AgentPluginInfo
             {
                 PluginName = TelemetryPlatinumConsumerPlugin.PluginName,
                 PluginGuid = _pluginGuid,
-                PluginVersion = asssemblyFileVersion,
+                PluginVersion = assemblyFileVersion,
                 PluginApiVersion = TelemetryPlatinumConsumerPlugin.PluginVersion,
                 PluginDescription = Resources.PluginDescriptionTelemetryPlatinumConsumerPlugin,
                 PluginState = Resources.ManagerStateActive,
@@ -347,7 +347,7 @@ namespace Torritix.TrustedDevice.Agent.Plugin.TelemetryPlatinumConsumer
             Int16 ProviderReadyStatus = 0;   // 1 - ready, else not ready
             for (int i = 0; !_platinumUploadPlugin.IsPlatinumProviderReady() && i < MaximumProviderCheckTrial; i++)
             {
-                Thread.Sleep(ProvideTrialInterval);
+                Thread.Sleep(ProviderCheckTrialInterval);
             }
 
             if (_platinumUploadPlugin.IsPlatinumProviderReady())
@@ -465,7 +465,7 @@ namespace Torritix.TrustedDevice.Agent.Plugin.TelemetryPlatinumConsumer
             _dataConsumer.AddDataSourcesByType(velaTypeRegister.DataTypeId);
 
             Guid dataProviderIdBios = new Guid("{B0A297AC-0063-4BA0-97BA-1BBE9BBBE283}");
-            _dataConsumer.AddDataSource(dataProviderIdBios, _biosEventsQueue, DataSourceType.Queue);
+            _dataConsumer.AddDataSource(dataProviderIdBios, _biosEventsGuid, DataSourceType.Queue);
 
         }
         /// <summary>
@@ -493,10 +493,10 @@ namespace Torritix.TrustedDevice.Agent.Plugin.TelemetryPlatinumConsumer
 
                         bool sendMachineStatistic = true;
                         string providerName = GetProviderName(dataAvailable.DataProviderId);
-                        foreach (List<KeyValuePair<string, string>> event_data in dataToUpload)
+                        foreach (List<KeyValuePair<string, string>> eventData in dataToUpload)
                         {
                             LogHelper.LogTrace("providerName: " + providerName);
-                            _platinumUploadPlugin.UploadTelemetryData(providerName, event_data,sendMachineStatistic);
+                            _platinumUploadPlugin.UploadTelemetryData(providerName, eventData,sendMachineStatistic);
                             sendMachineStatistic = false;
                         }
                     }
@@ -667,7 +667,7 @@ namespace Torritix.TrustedDevice.Agent.Plugin.TelemetryPlatinumConsumer
                 LogHelper.LogTrace("Data type is Endpoint Data");
                 ProcessEndpointData(data,ref dataCollection);
             }
-            else if (consumedDataSource.DataSourceId == _biosEventsQueue)
+            else if (consumedDataSource.DataSourceId == _biosEventsGuid)
             {
                 LogHelper.LogTrace("Data type is Bios Events Attributes");
                 ProcessBiosEvents(data,ref dataCollection);
@@ -689,20 +689,20 @@ namespace Torritix.TrustedDevice.Agent.Plugin.TelemetryPlatinumConsumer
         /// <param name="dataCollection">the collected valid dataset</param>
         private void ProcessBiosVerification(object data, ref List<List<KeyValuePair<string, string>>> dataCollection)
         {
-            IBiosVerificationData endpointData = data as IBiosVerificationData;
-            if (endpointData == null)
+            IBiosVerificationData biosVerificationData = data as IBiosVerificationData;
+            if (biosVerificationData == null)
             {
                 LogHelper.LogError($"Failed to convert BIOS Verification data, type = {data.GetType()}");
                 return;
             }
 
-            List<KeyValuePair<string, string>> biosEventData = new List<KeyValuePair<string, string>>()
+            List<KeyValuePair<string, string>> biosVerificationEventData = new List<KeyValuePair<string, string>>()
             {
-                new KeyValuePair<string, string>( "ReturnCode",endpointData.ReturnCode ),
-                new KeyValuePair<string, string>( "BIOSVerification",endpointData.BiosVerification ),
-                new KeyValuePair<string, string>( "UtcTimeStamp",endpointData.CollectionTime.ToString(CultureInfo.InvariantCulture))
+                new KeyValuePair<string, string>( "ReturnCode",biosVerificationData.ReturnCode ),
+                new KeyValuePair<string, string>( "BIOSVerification",biosVerificationData.BiosVerification ),
+                new KeyValuePair<string, string>( "UtcTimeStamp",biosVerificationData.CollectionTime.ToString(CultureInfo.InvariantCulture))
             };
-            dataCollection.Add(biosEventData);
+            dataCollection.Add(biosVerificationEventData);
         }
 
         /// <summary>
@@ -729,7 +729,7 @@ namespace Torritix.TrustedDevice.Agent.Plugin.TelemetryPlatinumConsumer
                 }
                 else
                 {
-                    List<KeyValuePair<string, string>> iOAEventData = new List<KeyValuePair<string, string>>()
+                    List<KeyValuePair<string, string>> ioaEventData = new List<KeyValuePair<string, string>>()
                         {
                             new KeyValuePair<string, string>( "Category",ioaChainData.Category ),
                             new KeyValuePair<string, string>( "ChainName",ioaChainData.ChainName ),
@@ -740,12 +740,12 @@ namespace Torritix.TrustedDevice.Agent.Plugin.TelemetryPlatinumConsumer
                         };
 
                     // threatCriteria includes the threat criteria of the Chain Guid
-                    foreach (KeyValuePair<string, bool> record_info in ioaChainData.ThreatCriteria)
+                    foreach (KeyValuePair<string, bool> threatCriterion in ioaChainData.ThreatCriteria)
                     {
-                        iOAEventData.Add(new KeyValuePair<string, string>(record_info.Key.Replace(':', '_'), record_info.Value ? "True" : "False"));
+                        ioaEventData.Add(new KeyValuePair<string, string>(threatCriterion.Key.Replace(':', '_'), threatCriterion.Value ? "True" : "False"));
                     }
 
-                    dataCollection.Add(iOAEventData);
+                    dataCollection.Add(ioaEventData);
                 }
             }
         }
@@ -764,14 +764,14 @@ namespace Torritix.TrustedDevice.Agent.Plugin.TelemetryPlatinumConsumer
                 return;
             }
 
-            List<KeyValuePair<string, string>> biosEventData = new List<KeyValuePair<string, string>>()
+            List<KeyValuePair<string, string>> endpointEventData = new List<KeyValuePair<string, string>>()
             {
                 new KeyValuePair<string, string>( "BiosVersion",endpointData.BiosVersion ),
                 new KeyValuePair<string, string>( "ImageId",endpointData.ImageId ),
                 new KeyValuePair<string, string>( "UtcTimeStamp", endpointData.LocalTimeStamp == DateTime.MinValue ?
                 string.Empty : endpointData.LocalTimeStamp.ToUniversalTime().ToString(CultureInfo.InvariantCulture))
             };
-            dataCollection.Add(biosEventData);
+            dataCollection.Add(endpointEventData);
         }
 
         [SuppressMessage("Globalization", "CA1303:Do not pass literals as localized parameters", Justification = "No need to localize exception text")]

@@ -343,21 +343,14 @@ namespace Torritix.TrustedDevice.Agent.Plugin.TelemetryPlatinumConsumer
             // Setup the thread name for logging purposes
             ThreadName = PluginLogId;
 
-            // Setp 0. Chekc platinum provider status first.
-            Int16 ProviderReadyStatus = 0;   // 1 - ready, else not ready
+            // Check platinum provider status first.
             for (int i = 0; !_platinumUploadPlugin.IsPlatinumProviderReady() && i < MaximumProviderCheckTrial; i++)
             {
                 Thread.Sleep(ProviderCheckTrialInterval);
             }
 
-            if (_platinumUploadPlugin.IsPlatinumProviderReady())
-            {
-                ProviderReadyStatus = 1;
-            }
-
-
             // If platinum provider isn't ready, close this plugin directly.
-            if (ProviderReadyStatus != 1)
+            if (!_platinumUploadPlugin.IsPlatinumProviderReady())
             {
                 LogHelper.LogError("Platinum provider state is not ready to send event to Platinum SDK");
                 SetManagerState(ManagerState.Error);
@@ -365,10 +358,10 @@ namespace Torritix.TrustedDevice.Agent.Plugin.TelemetryPlatinumConsumer
             }
 
 
-            // Step 1. Create consumer and add telemetry data sources
+            // Create consumer and add telemetry data sources
             AddDataSources();
 
-            // Step 2. Check for existing data in each data source.
+            // Check for existing data in each data source.
             RetrieveAllData();
 
             // Loop until the service is notified or the event handle is set to stop.
@@ -392,7 +385,7 @@ namespace Torritix.TrustedDevice.Agent.Plugin.TelemetryPlatinumConsumer
                         if (wakeup == WakeupType.RetrieveData)
                         {
                             LogHelper.LogDebug("Retrieve data action received");
-                            RetrieveData();         // Step 3: Implementation of necessary telemetry metrics such as IoA, BiosVerification, Endpoint Data, Biosevents
+                            RetrieveData();         // Implementation of necessary telemetry metrics such as IoA, BiosVerification, Endpoint Data, Biosevents
                         }
                     }
                 }
@@ -429,7 +422,7 @@ namespace Torritix.TrustedDevice.Agent.Plugin.TelemetryPlatinumConsumer
 
             string providerName = string.Empty;
 
-            switch ((providerId.ToString()).ToUpperInvariant())
+            switch (providerId.ToString().ToUpperInvariant())
             {
                 case "4B85556D-23AE-4F93-BA48-9EB59182040A":
                     providerName = "Endpoint";
@@ -458,11 +451,10 @@ namespace Torritix.TrustedDevice.Agent.Plugin.TelemetryPlatinumConsumer
             // Note: all data sources added must be added to the Telemetry data collection
 
             // Create the consumer and register for data available notifications.
-            _dataConsumer = _dataAggregatorPlugin.CreateConsumer(new Guid(PluginId));
+            _dataConsumer = _dataAggregatorPlugin.CreateConsumer(_pluginGuid);
             _dataConsumer.DataAvailable += OnDataAvailable;
             
-            VelaDataType velaTypeRegister = new VelaDataType();
-            _dataConsumer.AddDataSourcesByType(velaTypeRegister.DataTypeId);
+            _dataConsumer.AddDataSourcesByType(new VelaDataType().DataTypeId);
 
             Guid dataProviderIdBios = new Guid("{B0A297AC-0063-4BA0-97BA-1BBE9BBBE283}");
             _dataConsumer.AddDataSource(dataProviderIdBios, _biosEventsGuid, DataSourceType.Queue);
